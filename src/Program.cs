@@ -86,7 +86,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator
 
             var mainWindow = new MainWindow();
 
-            using (var mainViewModel = new MainViewModel(new ViewServices(mainWindow), _enablePlugins))
+            using (var mainViewModel = new MainViewModel(new ViewServices(mainWindow)))
             {
                 mainWindow.DataContext = mainViewModel;
                 // ShowDialog blocks until the window closes, so the view model is disposed only

@@ -32,5 +32,12 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             // instead of throwing synchronously; awaiting it raises NotImplementedException.
             return Task.FromException(new NotImplementedException());
         }
+
+        /// <inheritdoc/>
+        public override void RevertChanges()
+        {
+            // Like ApplyChangesAsync: a generic service has nothing to revert.
+            throw new NotImplementedException();
+        }
     }
 }

@@ -197,6 +197,9 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             return result;
         }
 
+        public DescriptiveHandleWithShortText CreateApplyIssueWithShortText(IComponentViewModel owner, string description, string shortText) =>
+            new DescriptiveHandleWithShortText(CreateApplyIssue(owner, description), shortText);
+
         public void NotifyComponentChanged(IComponentViewModel component)
         {
             // HashSet.Add returns false for a component already listed, so repeated changes raise

@@ -39,6 +39,17 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Views
         }
 
         /// <summary>
+        /// The password box cannot be bound, so what is typed is passed on here.
+        /// </summary>
+        private void OnSmtpPasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is ISmtpSkylineServiceComponentViewModel vm)
+            {
+                vm.Password = _smtpPasswordBox.Password;
+            }
+        }
+
+        /// <summary>
         /// Focus is queued at Input priority so it runs after the click has been handled and the
         /// box is ready to take focus.
         /// </summary>

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using NationalInstruments.Skyline.ServerConfigurator.Interfaces;
+using NationalInstruments.Skyline.ServerConfigurator.Models;
 using NationalInstruments.Skyline.ServerConfigurator.Properties;
 using NationalInstruments.Skyline.ServerConfigurator.Utility;
 
@@ -46,6 +47,28 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Views
         private void OnUserAccountPasswordCleared(object sender, EventArgs e)
         {
             _userAccountPasswordBox.Clear();
+        }
+
+        /// <summary>
+        /// The password box cannot be bound, so what is typed is passed on here.
+        /// </summary>
+        private void OnUserAccountPasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is IUserAccountViewModel vm)
+            {
+                vm.UserAccountPassword = _userAccountPasswordBox.Password;
+            }
+        }
+
+        /// <summary>
+        /// Stores the account type that the checked radio button stands for in its Tag.
+        /// </summary>
+        private void OnUserAccountTypeChecked(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is IUserAccountViewModel vm && ((FrameworkElement)sender).Tag is UserAccountType type)
+            {
+                vm.UserAccountType = type;
+            }
         }
 
         private void OnShowUserAccountPassword(object sender, RoutedEventArgs e)

@@ -1,0 +1,55 @@
+using System.ComponentModel;
+using System.Threading;
+using System.Threading.Tasks;
+using NationalInstruments.Skyline.ServerConfigurator.Models;
+using NationalInstruments.Skyline.ServerConfigurator.ViewModels;
+
+namespace NationalInstruments.Skyline.ServerConfigurator.Interfaces
+{
+    /// <summary>
+    /// An entry in the component list: what the list shows, and the apply, revert and show steps
+    /// that the main view model and the troubleshooter call.
+    /// </summary>
+    public interface IComponentViewModel : INotifyPropertyChanged
+    {
+        /// <summary>
+        /// Gets the name shown in the component list.
+        /// </summary>
+        string DisplayName { get; }
+
+        /// <summary>
+        /// Gets whether the component is shown at the top level of the list.
+        /// </summary>
+        bool IsTopLevel { get; }
+
+        /// <summary>
+        /// Gets the fixed name of the component.
+        /// </summary>
+        string Name { get; }
+
+        /// <summary>
+        /// Gets the state shown beside the component.
+        /// </summary>
+        ComponentState State { get; }
+
+        /// <summary>
+        /// Gets the status text shown beside the component.
+        /// </summary>
+        string Status { get; }
+
+        /// <summary>
+        /// Saves the pending changes, scheduling the restarts they need.
+        /// </summary>
+        Task ApplyChangesAsync(IRestartScheduler restartScheduler);
+
+        /// <summary>
+        /// Discards the pending changes.
+        /// </summary>
+        void RevertChanges();
+
+        /// <summary>
+        /// Runs while the component is the detail component, until the token is cancelled.
+        /// </summary>
+        Task ShowComponentAsync(CancellationToken token);
+    }
+}

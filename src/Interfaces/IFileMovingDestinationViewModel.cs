@@ -1,0 +1,9 @@
+namespace NationalInstruments.Skyline.ServerConfigurator.Interfaces
+{
+    /// <summary>
+    /// One file moving destination.
+    /// </summary>
+    public interface IFileMovingDestinationViewModel
+    {
+    }
+}

@@ -1,0 +1,14 @@
+// Replaces ResponseMessage of the message-bus client library (NationalInstruments.Skyline.MessageBus).
+namespace NationalInstruments.Skyline.MessageBus
+{
+    /// <summary>
+    /// The base of messages that answer a <see cref="RequestMessage"/>.
+    /// </summary>
+    public abstract class ResponseMessage
+    {
+        /// <summary>
+        /// Gets or sets the failure the service reports in its response, or null on success.
+        /// </summary>
+        public string Error { get; set; }
+    }
+}

@@ -26,10 +26,5 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
         /// Asks the service to stop, without waiting for it.
         /// </summary>
         void Stop();
-
-        /// <summary>
-        /// Ends the service's process, without waiting for it.
-        /// </summary>
-        void Terminate();
     }
 }

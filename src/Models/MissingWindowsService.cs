@@ -29,9 +29,6 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
         /// <inheritdoc/>
         public void Stop() => throw NotInstalled();
 
-        /// <inheritdoc/>
-        public void Terminate() => throw NotInstalled();
-
         private InvalidOperationException NotInstalled()
         {
             return new InvalidOperationException("Service " + Name + " is not installed.");

@@ -1,6 +1,3 @@
-using System.ComponentModel;
-using System.Diagnostics;
-using System.Runtime.InteropServices;
 using System.ServiceProcess;
 
 namespace NationalInstruments.Skyline.ServerConfigurator.Models
@@ -51,47 +48,5 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
                 controller.Stop();
             }
         }
-
-        /// <inheritdoc/>
-        public void Terminate()
-        {
-            using (var controller = new ServiceController(Name))
-            {
-                if (!QueryServiceStatusEx(controller.ServiceHandle, ScStatusProcessInfo, out var status,
-                    Marshal.SizeOf(typeof(ServiceStatusProcess)), out _))
-                {
-                    throw new Win32Exception();
-                }
-
-                // A stopped service has no process.
-                if (status.ProcessId != 0)
-                {
-                    using (var process = Process.GetProcessById(status.ProcessId))
-                    {
-                        process.Kill();
-                    }
-                }
-            }
-        }
-
-        private const int ScStatusProcessInfo = 0;
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct ServiceStatusProcess
-        {
-            public int ServiceType;
-            public int CurrentState;
-            public int ControlsAccepted;
-            public int Win32ExitCode;
-            public int ServiceSpecificExitCode;
-            public int CheckPoint;
-            public int WaitHint;
-            public int ProcessId;
-            public int ServiceFlags;
-        }
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool QueryServiceStatusEx(SafeHandle service, int infoLevel,
-            out ServiceStatusProcess buffer, int bufferSize, out int bytesNeeded);
     }
 }

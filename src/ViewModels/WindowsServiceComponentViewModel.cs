@@ -179,23 +179,19 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         }
 
         /// <summary>
-        /// Stops (or terminates) and/or starts the service, waiting for each step to complete.
-        /// A service that is already in the asked state is left alone.
+        /// Stops and/or starts the service, waiting for each step to complete; Terminate has no
+        /// step of its own and stops the service. A service that is already in the asked state
+        /// is left alone.
         /// </summary>
         protected async Task ControlServiceAsync(ServiceControlModes modes, CancellationToken token)
         {
-            var terminate = modes.HasFlag(ServiceControlModes.Terminate);
-            if (terminate || modes.HasFlag(ServiceControlModes.Stop))
+            if (modes.HasFlag(ServiceControlModes.Stop) || modes.HasFlag(ServiceControlModes.Terminate))
             {
                 var status = RefreshState();
                 // A disabled service is not started, so there is nothing to stop.
                 if (status != WindowsServiceStatus.Stopped && status != WindowsServiceStatus.Disabled)
                 {
-                    if (terminate)
-                    {
-                        _service.Terminate();
-                    }
-                    else if (status != WindowsServiceStatus.StopPending)
+                    if (status != WindowsServiceStatus.StopPending)
                     {
                         _service.Stop();
                     }

@@ -98,7 +98,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Tests
 
         [Theory]
         [InlineData(WindowsServiceStatus.Running, ServiceControlModes.Stop | ServiceControlModes.Start, "Stop,Start", "RestartingService")]
-        [InlineData(WindowsServiceStatus.Running, ServiceControlModes.Terminate | ServiceControlModes.Start, "Terminate,Start", "RestartingService")]
+        [InlineData(WindowsServiceStatus.Running, ServiceControlModes.Terminate | ServiceControlModes.Start, "Stop,Start", "RestartingService")]
         [InlineData(WindowsServiceStatus.Running, ServiceControlModes.Stop, "Stop", "StoppingService")]
         [InlineData(WindowsServiceStatus.Stopped, ServiceControlModes.Stop | ServiceControlModes.Start, "Start", "RestartingService")]
         [InlineData(WindowsServiceStatus.Disabled, ServiceControlModes.Stop, "", "StoppingService")]
@@ -235,8 +235,6 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Tests
             public void Start() => Move("Start", WindowsServiceStatus.StartPending, WindowsServiceStatus.Running);
 
             public void Stop() => Move("Stop", WindowsServiceStatus.StopPending, WindowsServiceStatus.Stopped);
-
-            public void Terminate() => Move("Terminate", WindowsServiceStatus.Stopped, WindowsServiceStatus.Stopped);
 
             private void Move(string call, WindowsServiceStatus pending, WindowsServiceStatus final)
             {

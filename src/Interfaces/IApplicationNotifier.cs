@@ -19,11 +19,6 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Interfaces
         IDescriptiveHandle BeginBusySession(string description);
 
         /// <summary>
-        /// Opens an issue that blocks applying changes until the returned handle is disposed.
-        /// </summary>
-        IDescriptiveHandle CreateApplyIssue(IComponentViewModel owner, string description);
-
-        /// <summary>
         /// Opens an apply issue that also carries a short text, such as a validation error.
         /// </summary>
         DescriptiveHandleWithShortText CreateApplyIssueWithShortText(IComponentViewModel owner, string description, string shortText);

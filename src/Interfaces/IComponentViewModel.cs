@@ -13,29 +13,9 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Interfaces
     public interface IComponentViewModel : INotifyPropertyChanged
     {
         /// <summary>
-        /// Gets the name shown in the component list.
-        /// </summary>
-        string DisplayName { get; }
-
-        /// <summary>
-        /// Gets whether the component is shown at the top level of the list.
-        /// </summary>
-        bool IsTopLevel { get; }
-
-        /// <summary>
-        /// Gets the fixed name of the component.
-        /// </summary>
-        string Name { get; }
-
-        /// <summary>
         /// Gets the state shown beside the component.
         /// </summary>
         ComponentState State { get; }
-
-        /// <summary>
-        /// Gets the status text shown beside the component.
-        /// </summary>
-        string Status { get; }
 
         /// <summary>
         /// Saves the pending changes, scheduling the restarts they need.

@@ -255,8 +255,6 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                     return LocalizedStrings.Starting;
                 case WindowsServiceStatus.StopPending:
                     return LocalizedStrings.Stopping;
-                case WindowsServiceStatus.Running:
-                    return LocalizedStrings.Running;
                 case WindowsServiceStatus.ContinuePending:
                     return LocalizedStrings.Resuming;
                 case WindowsServiceStatus.PausePending:

@@ -30,8 +30,8 @@ namespace NationalInstruments.Skyline.MessageBus
         /// Gets the settings of the named connection.
         /// </summary>
         /// <param name="name">The connection's name.</param>
-        /// <param name="required">If true, a connection without a settings file is an error.</param>
-        /// <exception cref="SkylineException">The settings file is required and missing, or unreadable.</exception>
+        /// <param name="required">Not used: a connection without a settings file gets the defaults.</param>
+        /// <exception cref="SkylineException">The settings file is unreadable.</exception>
         public static AmqpConfiguration GetConfiguration(string name, bool required)
         {
             lock (_configurations)
@@ -43,7 +43,7 @@ namespace NationalInstruments.Skyline.MessageBus
                     {
                         configuration = File.Exists(file)
                             ? JsonConvert.DeserializeObject<AmqpConfiguration>(File.ReadAllText(file)) ?? new AmqpConfiguration()
-                            : required ? throw new SkylineException("No settings for the connection " + name) : new AmqpConfiguration();
+                            : new AmqpConfiguration();
                     }
                     catch (IOException e)
                     {

@@ -8,9 +8,8 @@ namespace NationalInstruments.Skyline.MessageBus
     /// </summary>
     public sealed class GenericMessage
     {
-        internal GenericMessage(string messageType, string correlationId, string replyTo, string body, string error)
+        internal GenericMessage(string correlationId, string replyTo, string body, string error)
         {
-            MessageType = messageType;
             CorrelationId = correlationId;
             ReplyTo = replyTo;
             Body = body;
@@ -31,11 +30,6 @@ namespace NationalInstruments.Skyline.MessageBus
         /// Gets the error the sender reports, or null.
         /// </summary>
         public string Error { get; }
-
-        /// <summary>
-        /// Gets the name of the message's type.
-        /// </summary>
-        internal string MessageType { get; }
 
         /// <summary>
         /// Gets the queue an answer to this message goes to.

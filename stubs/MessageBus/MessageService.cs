@@ -155,7 +155,6 @@ namespace NationalInstruments.Skyline.MessageBus
                 object error = null;
                 properties.Headers?.TryGetValue(ErrorHeader, out error);
                 callback?.Invoke(new GenericMessage(
-                    properties.Type,
                     properties.CorrelationId,
                     properties.ReplyTo,
                     Encoding.UTF8.GetString(delivery.Body.ToArray()),

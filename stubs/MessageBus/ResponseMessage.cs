@@ -6,9 +6,5 @@ namespace NationalInstruments.Skyline.MessageBus
     /// </summary>
     public abstract class ResponseMessage
     {
-        /// <summary>
-        /// Gets or sets the failure the service reports in its response, or null on success.
-        /// </summary>
-        public string Error { get; set; }
     }
 }

@@ -7,19 +7,15 @@ namespace NationalInstruments.Skyline.MessageBus
     public static class ResponseMessageExtensions
     {
         /// <summary>
-        /// Returns the response unless it reports a failure.
+        /// Returns the response unless it is missing; a failure the service reports arrives in the
+        /// message's header instead.
         /// </summary>
-        /// <exception cref="SkylineException">The response is missing or reports a failure.</exception>
+        /// <exception cref="SkylineException">The response is missing.</exception>
         public static TResponse CheckResponse<TResponse>(this TResponse response) where TResponse : ResponseMessage
         {
             if (response == null)
             {
                 throw new SkylineException("The response is empty");
-            }
-
-            if (response.Error != null)
-            {
-                throw new SkylineException(response.Error);
             }
 
             return response;

@@ -85,15 +85,10 @@ namespace AsyncCommand
         }
 
         /// <summary>
-        /// Converts a view's parameter; an enumeration may be given by its name, as in XAML.
+        /// Converts a view's parameter; none gives the default of <typeparamref name="T"/>.
         /// </summary>
         private static T ConvertParameter(object parameter)
         {
-            if (parameter is string text && typeof(T).IsEnum)
-            {
-                return (T)Enum.Parse(typeof(T), text);
-            }
-
             return parameter == null ? default : (T)parameter;
         }
     }

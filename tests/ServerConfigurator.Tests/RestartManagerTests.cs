@@ -105,15 +105,9 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Tests
                 remove { }
             }
 
-            public string DisplayName => Name;
-
-            public bool IsTopLevel => true;
-
             public string Name { get; }
 
             public ComponentState State => ComponentState.Good;
-
-            public string Status => null;
 
             public bool IsInstalled { get; set; } = true;
 

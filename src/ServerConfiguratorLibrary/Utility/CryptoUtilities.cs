@@ -17,16 +17,6 @@ namespace NationalInstruments.Skyline.ServerConfiguratorLibrary.Utility
         /// <returns>The encrypted text, Base64-encoded.</returns>
         public static string EncryptString(string text, RSACryptoServiceProvider rsa)
         {
-            if (text == null)
-            {
-                throw new ArgumentNullException(nameof(text));
-            }
-
-            if (rsa == null)
-            {
-                throw new ArgumentNullException(nameof(rsa));
-            }
-
             return Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes(text), true));
         }
     }

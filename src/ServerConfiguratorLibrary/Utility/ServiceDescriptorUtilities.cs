@@ -35,19 +35,15 @@ namespace NationalInstruments.Skyline.ServerConfiguratorLibrary.Utility
         /// <summary>
         /// Loads the public key used to encrypt account passwords.
         /// </summary>
-        /// <returns>A provider holding only the public key, or null when no key can be loaded.</returns>
+        /// <returns>A provider holding the key from the file, or null when no key can be loaded.</returns>
         public static RSACryptoServiceProvider GetPublicKey()
         {
             try
             {
                 var xml = File.ReadAllText(Path.Combine(SkylinePathConstants.ApplicationDataDirectory, PublicKeyFileName));
-                using (var key = new RSACryptoServiceProvider())
-                {
-                    key.FromXmlString(xml);
-                    var rsa = new RSACryptoServiceProvider();
-                    rsa.ImportParameters(key.ExportParameters(false));
-                    return rsa;
-                }
+                var rsa = new RSACryptoServiceProvider();
+                rsa.FromXmlString(xml);
+                return rsa;
             }
             catch (IOException)
             {
@@ -92,11 +88,6 @@ namespace NationalInstruments.Skyline.ServerConfiguratorLibrary.Utility
         /// <returns>A <see cref="Task"/> representing the operation.</returns>
         public async Task WriteServiceDescriptorFileAsync(string path)
         {
-            if (_descriptor == null)
-            {
-                throw new InvalidOperationException();
-            }
-
             using (var writer = new StreamWriter(path, false, new UTF8Encoding(false)))
             {
                 await writer.WriteAsync(_descriptor.ToString(Formatting.Indented)).ConfigureAwait(false);
@@ -110,8 +101,8 @@ namespace NationalInstruments.Skyline.ServerConfiguratorLibrary.Utility
         /// <param name="password">The encrypted password, or null when none is set.</param>
         public void GetUserAccountCredentials(out string name, out string password)
         {
-            name = (string)_descriptor?[UserAccountNameProperty];
-            password = (string)_descriptor?[UserAccountPasswordProperty];
+            name = (string)_descriptor[UserAccountNameProperty];
+            password = (string)_descriptor[UserAccountPasswordProperty];
         }
 
         /// <summary>
@@ -121,11 +112,6 @@ namespace NationalInstruments.Skyline.ServerConfiguratorLibrary.Utility
         /// <param name="password">The encrypted password.</param>
         public void SetUserAccountCredentials(string name, string password)
         {
-            if (_descriptor == null)
-            {
-                throw new InvalidOperationException();
-            }
-
             SetProperty(UserAccountNameProperty, name);
             SetProperty(UserAccountPasswordProperty, password);
         }

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.ComponentModel;
 using System.Windows.Input;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using NationalInstruments.Skyline.ServerConfigurator.Interfaces;
 using NationalInstruments.Skyline.ServerConfigurator.Properties;
 using System.IO;

@@ -1,5 +1,5 @@
 using AsyncCommand;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using NationalInstruments.Skyline.ServerConfigurator.Interfaces;
 using NationalInstruments.Skyline.ServerConfigurator.Models;
 using NationalInstruments.Skyline.ServerConfigurator.Properties;
@@ -38,7 +38,8 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             get { return _detailComponent; }
             set
             {
-                if (_detailComponent != value)
+                // Deselecting the list's entry sets null; the current detail stays.
+                if (_detailComponent != value && value != null)
                 {
                     var oldDetailComponent = _detailComponent;
                     _detailComponent = value;

@@ -49,6 +49,16 @@ namespace Nito.Mvvm
         public bool IsSuccessfullyCompleted => _task.Status == TaskStatus.RanToCompletion;
 
         /// <summary>
+        /// Gets a value indicating whether the task ended with an error.
+        /// </summary>
+        public bool IsFaulted => _task.IsFaulted;
+
+        /// <summary>
+        /// Gets the message of the task's error; null unless the task ended with one.
+        /// </summary>
+        public string ErrorMessage => _task.Exception?.InnerException?.Message;
+
+        /// <summary>
         /// Watches <paramref name="task"/>.
         /// </summary>
         public static NotifyTask Create(Task task)
@@ -79,6 +89,8 @@ namespace Nito.Mvvm
                 OnPropertyChanged(nameof(IsCompleted));
                 OnPropertyChanged(nameof(IsNotCompleted));
                 OnPropertyChanged(nameof(IsSuccessfullyCompleted));
+                OnPropertyChanged(nameof(IsFaulted));
+                OnPropertyChanged(nameof(ErrorMessage));
             }
         }
 

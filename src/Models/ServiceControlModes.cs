@@ -24,7 +24,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
         Stop = 2,
 
         /// <summary>
-        /// The service's process is ended without asking the service to stop.
+        /// The service is stopped; handled as <see cref="Stop"/>.
         /// </summary>
         Terminate = 4
     }

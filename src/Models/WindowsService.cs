@@ -1,3 +1,5 @@
+using System;
+using System.ComponentModel;
 using System.ServiceProcess;
 
 namespace NationalInstruments.Skyline.ServerConfigurator.Models
@@ -8,6 +10,9 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
     /// </summary>
     public sealed class WindowsService : IWindowsService
     {
+        // The Win32 error of a service that does not exist (ERROR_SERVICE_DOES_NOT_EXIST).
+        private const int ServiceDoesNotExist = 1060;
+
         /// <summary>
         /// Initializes a new instance of the <see cref="WindowsService"/> class.
         /// </summary>
@@ -23,29 +28,48 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
         /// <inheritdoc/>
         public WindowsServiceStatus GetStatus()
         {
-            using (var controller = new ServiceController(Name))
+            var status = WindowsServiceStatus.Stopped;
+            Use(controller =>
             {
                 // Status is read first, so an uninstalled service throws InvalidOperationException.
-                var status = (WindowsServiceStatus)controller.Status;
-                return controller.StartType == ServiceStartMode.Disabled ? WindowsServiceStatus.Disabled : status;
-            }
+                status = (WindowsServiceStatus)controller.Status;
+                if (status == WindowsServiceStatus.Stopped && controller.StartType == ServiceStartMode.Disabled)
+                {
+                    status = WindowsServiceStatus.Disabled;
+                }
+            });
+            return status;
         }
 
         /// <inheritdoc/>
         public void Start()
         {
-            using (var controller = new ServiceController(Name))
-            {
-                controller.Start();
-            }
+            Use(controller => controller.Start());
         }
 
         /// <inheritdoc/>
         public void Stop()
         {
+            Use(controller => controller.Stop());
+        }
+
+        /// <summary>
+        /// Opens the service for <paramref name="action"/>. <see cref="ServiceController"/> wraps
+        /// each failure in an <see cref="InvalidOperationException"/>; all but a missing service's
+        /// are thrown as the <see cref="Win32Exception"/> inside.
+        /// </summary>
+        private void Use(Action<ServiceController> action)
+        {
             using (var controller = new ServiceController(Name))
             {
-                controller.Stop();
+                try
+                {
+                    action(controller);
+                }
+                catch (InvalidOperationException e) when (e.InnerException is Win32Exception inner && inner.NativeErrorCode != ServiceDoesNotExist)
+                {
+                    throw inner;
+                }
             }
         }
     }

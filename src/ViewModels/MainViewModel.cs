@@ -198,8 +198,10 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             return result;
         }
 
-        public DescriptiveHandleWithShortText CreateApplyIssueWithShortText(IComponentViewModel owner, string description, string shortText) =>
-            new DescriptiveHandleWithShortText(CreateApplyIssue(owner, description), shortText);
+        public DescriptiveHandleWithShortText CreateApplyIssueWithShortText(IComponentViewModel owner, string description, string shortText)
+        {
+            return new DescriptiveHandleWithShortText(CreateApplyIssue(owner, description), shortText);
+        }
 
         public void NotifyComponentChanged(IComponentViewModel component)
         {

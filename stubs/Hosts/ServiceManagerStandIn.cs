@@ -10,8 +10,8 @@ namespace Stubs.Hosts
 {
     /// <summary>
     /// Answers service-snapshot requests from a JSON list of services (Name, ServiceGroupName,
-    /// ServiceState, Version, LaunchTime), read again for each request, and then broadcasts each
-    /// listed service's status.
+    /// ServiceState, Version, LaunchTime), read again for each request. On every request it first
+    /// broadcasts each listed service's status, then answers.
     /// </summary>
     public sealed class ServiceManagerStandIn : StandInService
     {

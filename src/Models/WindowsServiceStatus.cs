@@ -4,7 +4,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
 {
     /// <summary>
     /// The status of a Windows service. The values match <see cref="ServiceControllerStatus"/>;
-    /// <see cref="Disabled"/> stands for a service whose start type is disabled.
+    /// <see cref="Disabled"/> stands for a stopped service whose start type is disabled.
     /// </summary>
     public enum WindowsServiceStatus
     {
@@ -44,7 +44,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
         Paused = ServiceControllerStatus.Paused,
 
         /// <summary>
-        /// The service is disabled and cannot be started.
+        /// The service is stopped and disabled, so it cannot be started.
         /// </summary>
         Disabled
     }

@@ -143,6 +143,11 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                 }
             }
 
+            foreach (var error in _monitoredValidationErrors.Values)
+            {
+                error.Dispose();
+            }
+
             _monitoredValidationErrors.Clear();
 
             // Marking the configuration as not loaded forces the next show to reload it from the

@@ -160,7 +160,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             // value matches the current one, and the network check recomputes instead of reusing
             // the cache.
             _path = null;
-            _error = null;
+            ValidationError = null;
             Value = value;
         }
 
@@ -257,10 +257,17 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                 return true;
             }
 
-            // The new path root is a drive letter, so determine if it is a
-            // network drive based on its type.
-            var info = new DriveInfo(root);
-            return info.DriveType == DriveType.Network;
+            // Otherwise the root is a drive letter, so determine if it is a network drive based on
+            // its type. A root without a drive letter, such as a bare separator, names no drive.
+            try
+            {
+                var info = new DriveInfo(root);
+                return info.DriveType == DriveType.Network;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
         }
 
         /// <summary>

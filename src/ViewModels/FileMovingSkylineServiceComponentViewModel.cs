@@ -95,7 +95,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             var hasNetwork = false;
 
             // The list is emptied before loading, so a failed load leaves no destinations rather
-            // than stale ones.
+            // than stale ones. A failed read fails the load, which the view shows and retries.
             _destinations.Clear();
 
             try
@@ -105,15 +105,15 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             }
             catch (System.IO.IOException)
             {
-                return;
+                throw;
             }
             catch (System.Security.SecurityException)
             {
-                return;
+                throw;
             }
             catch (UnauthorizedAccessException)
             {
-                return;
+                throw;
             }
 
             // Each destination's path is watched so the aggregate flags stay current after later

@@ -504,7 +504,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
 
         private void ShowOrHideStatusAsNeeded()
         {
-            ShowStatus = IsBusy || HasChangesToApply;
+            ShowStatus = IsBusy || HasChangesToApply || HasApplyIssues;
         }
 
         private void ShowOwnerForApplyIssue()

@@ -54,6 +54,10 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         /// </summary>
         private IDescriptiveHandle _notConnectedIssue;
         /// <summary>
+        /// Issue checking setting from before the not-connected issue was created
+        /// </summary>
+        private bool _checkingForIssues;
+        /// <summary>
         /// Reference to RabbitMQ in config files
         /// </summary>
         private readonly RabbitMQConfig _config;
@@ -141,9 +145,6 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         {
             var startTime = DateTime.UtcNow;
             var timeout = ConnectTimeout;
-            // Captured before any attempt so the original setting is restored even though the loop
-            // may set it to false.
-            var checkingForIssues = _troubleshooting.IsCheckingForIssues;
             while (!_connection.IsConnected)
             {
                 try
@@ -176,7 +177,8 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                             var msg = string.Format(LocalizedStrings.UnableToConnectToServiceError, DisplayName);
                             _notConnectedIssue = _troubleshooting.CreateDetectedIssue(this, msg);
                             // Issue checking is switched off while the issue is open; the value
-                            // captured before the loop is restored once connected.
+                            // captured here is restored once connected, even by a later call.
+                            _checkingForIssues = _troubleshooting.IsCheckingForIssues;
                             _troubleshooting.IsCheckingForIssues = false;
                         }
                     }
@@ -198,7 +200,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             {
                 _notConnectedIssue.Dispose();
                 _notConnectedIssue = null;
-                _troubleshooting.IsCheckingForIssues = checkingForIssues;
+                _troubleshooting.IsCheckingForIssues = _checkingForIssues;
             }
             RunningState = ComponentState.Good;
             RunningStatus = LocalizedStrings.Connected;

@@ -147,7 +147,8 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             // last known state.
             foreach (var service in Services.Values)
             {
-                await service.PrepareReportAsync(report, token).ConfigureAwait(false);
+                // Resumes on the caller's thread, which owns the collection being enumerated.
+                await service.PrepareReportAsync(report, token).ConfigureAwait(true);
             }
         }
 
@@ -679,6 +680,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                 }
 
                 _genericServiceIssue?.Dispose();
+                _connection.UnregisterCallback(typeof(ServiceStatusBroadcast), HandleServiceStatusBroadcast);
             }
 
             base.Dispose(disposing);

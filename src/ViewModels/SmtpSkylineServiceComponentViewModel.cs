@@ -88,7 +88,8 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             get { return _fromAddressString; }
             set
             {
-                if (_fromAddressString != value)
+                // Null, as loaded for a missing key, is always checked, so it is reported as required.
+                if (_fromAddressString != value || value == null)
                 {
                     _fromAddressString = value;
                     // Raised before validation, so even invalid text marks the configuration as
@@ -138,8 +139,8 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             set
             {
                 // The host is stored unvalidated; an empty or whitespace value is kept and only
-                // flagged as a validation error.
-                if (_configuration.Host != value)
+                // flagged as a validation error. Null, as loaded for a missing key, is always checked.
+                if (_configuration.Host != value || value == null)
                 {
                     _configuration.Host = value;
                     OnConfigurationPropertyChanged(nameof(Host));

@@ -367,7 +367,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             }
 
             IsFindingResolutions = false;
-            HasNoResolution = true;
+            HasNoResolution = _issues.Count > 0;
         }
 
         private void RemoveDetectedIssue(TroubleshootingIssue issue)

@@ -553,7 +553,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
 
             // Built-in accounts and specific accounts without a stored password both start in
             // editing mode. Only a specific account with a saved password shows the "edit" state.
-            IsEditingUserAccountPassword = UserAccountType != UserAccountType.SpecificUserAccount;
+            IsEditingUserAccountPassword = UserAccountType != UserAccountType.SpecificUserAccount || string.IsNullOrEmpty(accountPassword);
 
             if (_editingPassword)
             {
@@ -664,7 +664,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                     }
                     else
                     {
-                        newName = windowsObject.Sid;
+                        newName = windowsObject.Name;
                     }
 
                     _configuration.LastAssignedSid = sid;

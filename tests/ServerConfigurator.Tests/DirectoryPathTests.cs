@@ -44,6 +44,14 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Tests
             _path.Value = _folder;
             Assert.False(_path.HasErrors);
             Assert.Empty(_path.GetErrors("Value"));
+
+            // Loading a valid path over an error tells the view that the error is gone.
+            _path.Value = "relative";
+            var errorsChanged = false;
+            _path.ErrorsChanged += (s, e) => errorsChanged = true;
+            _path.LoadPath(_folder, false);
+            Assert.True(errorsChanged);
+            Assert.False(_path.HasErrors);
         }
 
         [Fact]

@@ -84,12 +84,41 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Tests
             Assert.False(component.HasMissingPath);
         }
 
-        private static async Task<FileMovingSkylineServiceComponentViewModel> ShowComponentAsync()
+        [Fact]
+        public async Task RevertReleasesTheIssueOfAnInvalidPath()
+        {
+            var notifier = new TestNotifier();
+            var component = await ShowComponentAsync(notifier);
+            ((FileMovingDestinationViewModel)component.Destinations[0]).Path.Value = "relative";
+            Assert.Single(notifier.OpenIssues);
+
+            component.RevertChanges();
+            Assert.Empty(notifier.OpenIssues);
+        }
+
+        [Fact]
+        public async Task UnreadableServiceDescriptorFailsTheLoad()
+        {
+            File.Delete(_descriptor);
+            var component = (FileMovingSkylineServiceComponentViewModel)new SkylineServiceViewModelFactory(null, new TestNotifier())
+                .CreateViewModel(new SkylineService("FileMoving", SkylineEnvironmentConstants.DefaultServiceGroupName));
+
+            // The failed load is shown and retried until the show is cancelled.
+            using (var cancel = new CancellationTokenSource(1000))
+            {
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => component.ShowComponentAsync(cancel.Token));
+            }
+
+            Assert.True(component.LoadConfigurationTask.IsFaulted);
+            Assert.False(component.IsConfigurationLoaded);
+        }
+
+        private static async Task<FileMovingSkylineServiceComponentViewModel> ShowComponentAsync(TestNotifier notifier = null)
         {
             using (var connection = new MessageBusConnection())
             using (var cancel = new CancellationTokenSource(5000))
             {
-                var component = (FileMovingSkylineServiceComponentViewModel)new SkylineServiceViewModelFactory(connection, new TestNotifier())
+                var component = (FileMovingSkylineServiceComponentViewModel)new SkylineServiceViewModelFactory(connection, notifier ?? new TestNotifier())
                     .CreateViewModel(new SkylineService("FileMoving", SkylineEnvironmentConstants.DefaultServiceGroupName));
                 await component.ShowComponentAsync(cancel.Token);
                 return component;

@@ -112,6 +112,10 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Tests
         [Fact]
         public void InvalidSenderRaisesApplyIssueUntilMended()
         {
+            // A configuration without a sender loads null, which is required.
+            _smtp.FromAddress = null;
+            AssertSingleIssue(string.Format(LocalizedStrings.FieldIsRequiredError, LocalizedStrings.FromAddress));
+
             _smtp.FromAddress = "not an address";
             AssertSingleIssue(LocalizedStrings.InvalidEmailError);
 

@@ -14,11 +14,11 @@ namespace NationalInstruments.Skyline.ServerConfigurator
         [STAThread]
         public static void Main(string[] args)
         {
-            var ewh = TryCreateNewInstance();
+            var registeredWaitHandle = TryCreateNewInstance();
             var app = new App(args.Contains("--ff-plugins"));
             app.InitializeComponent();
             app.Run();
-            ewh.Unregister(null);
+            registeredWaitHandle.Unregister(null);
         }
 
         static RegisteredWaitHandle TryCreateNewInstance()

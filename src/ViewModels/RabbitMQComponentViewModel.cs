@@ -155,18 +155,18 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                 {
                     // Infinite maxWait never gives up: it flags the failure on the first timeout
                     // and keeps retrying until connected or the token is cancelled.
-                    var throwOnTimeout = false;
+                    var reportFailure = false;
                     var giveUp = false;
                     if (maxWait == Timeout.InfiniteTimeSpan)
                     {
-                        throwOnTimeout = true;
+                        reportFailure = true;
                     }
                     else if (DateTime.UtcNow - startTime > maxWait)
                     {
-                        throwOnTimeout = true;
+                        reportFailure = true;
                         giveUp = true;
                     }
-                    if (throwOnTimeout)
+                    if (reportFailure)
                     {
                         RunningState = ComponentState.Bad;
                         RunningStatus = LocalizedStrings.UnableToConnect;

@@ -295,18 +295,18 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         /// </summary>
         private bool CheckServiceForIssuesAfterStateChange(ISkylineServiceComponentViewModel serviceVM)
         {
-            var issueCreated = false;
+            var issueUpdated = false;
             var existingIssue = _serviceIssues.TryGetValue(serviceVM.FullName, out var issue);
 
             if (serviceVM.State == ComponentState.Good)
             {
-                issueCreated = _servicesWithGenericIssue.Remove(serviceVM.FullName);
-                issueCreated |= _servicesPendingInvestigation.Remove(serviceVM.FullName);
+                issueUpdated = _servicesWithGenericIssue.Remove(serviceVM.FullName);
+                issueUpdated |= _servicesPendingInvestigation.Remove(serviceVM.FullName);
                 if (existingIssue)
                 {
                     issue.Dispose();
                     _serviceIssues.Remove(serviceVM.FullName);
-                    issueCreated = true;
+                    issueUpdated = true;
                 }
             }
             else if (serviceVM.State == ComponentState.Bad)
@@ -318,7 +318,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                     var detectedIssue = serviceVM.TryDetectIssue(_troubleshooting, out issue);
                     if (detectedIssue && issue != null)
                     {
-                        issueCreated = true;
+                        issueUpdated = true;
                         _serviceIssues[serviceVM.FullName] = issue;
                         _servicesWithGenericIssue.Remove(serviceVM.FullName);
                         _servicesPendingInvestigation.Remove(serviceVM.FullName);
@@ -330,25 +330,25 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                         if (detectedIssue)
                         {
                             // Requires time to investigate issue, one must communicate with the service to generate an error message.
-                            issueCreated = _servicesWithGenericIssue.Remove(serviceVM.FullName);
-                            issueCreated |= _servicesPendingInvestigation.Add(serviceVM.FullName);
+                            issueUpdated = _servicesWithGenericIssue.Remove(serviceVM.FullName);
+                            issueUpdated |= _servicesPendingInvestigation.Add(serviceVM.FullName);
                         }
                         else
                         {
-                            issueCreated = _servicesWithGenericIssue.Add(serviceVM.FullName);
-                            issueCreated |= _servicesPendingInvestigation.Remove(serviceVM.FullName);
+                            issueUpdated = _servicesWithGenericIssue.Add(serviceVM.FullName);
+                            issueUpdated |= _servicesPendingInvestigation.Remove(serviceVM.FullName);
                         }
 
                         // The closed issue is dropped so the next Bad state can detect a new one.
                         if (existingIssue)
                         {
-                            issueCreated = true;
+                            issueUpdated = true;
                             _serviceIssues.Remove(serviceVM.FullName);
                         }
                     }
                 }
             }
-            return issueCreated;
+            return issueUpdated;
         }
 
         /// <summary>

@@ -81,12 +81,12 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         /// </summary>
         public string LaunchTimeString
         {
-            get => _launchTime;
+            get => _launchTimeString;
             private set
             {
-                if (_launchTime != value)
+                if (_launchTimeString != value)
                 {
-                    _launchTime = value;
+                    _launchTimeString = value;
                     OnPropertyChanged("LaunchTimeString");
                 }
             }
@@ -240,6 +240,6 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         }
 
         private readonly SkylineService _service;
-        private string _launchTime;
+        private string _launchTimeString;
     }
 }

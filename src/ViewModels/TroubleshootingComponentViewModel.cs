@@ -358,11 +358,11 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
             // Remain busy investigating the detected issues until we run out.
             while (_pendingInvestigations.Count > 0)
             {
-                var task = _pendingInvestigations.Dequeue();
+                var pending = _pendingInvestigations.Dequeue();
                 // Issues that were disposed while they were queued are skipped.
-                if (!task.Key.IsClosed)
+                if (!pending.Key.IsClosed)
                 {
-                    await task.Value(this, task.Key);
+                    await pending.Value(this, pending.Key);
                 }
             }
 

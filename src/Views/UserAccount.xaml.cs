@@ -90,7 +90,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Views
             }
 
             var multiSelect = false;
-            PickedObject[] sids;
+            PickedObject[] pickedObjects;
 
             // grab the parent window now in case it gets removed
             // via capturing the variable we can use it in the catch block even if this is an error
@@ -110,10 +110,10 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Views
                     // The native picker needs a Win32 owner handle, so the WPF window is wrapped
                     // here; if GetWindow returned null, the handle is zero and the dialog has no
                     // owner.
-                    var f = new System.Windows.Interop.WindowInteropHelper(window);
-                    if (picker.ShowDialog(f.Handle, out sids))
+                    var windowInteropHelper = new System.Windows.Interop.WindowInteropHelper(window);
+                    if (picker.ShowDialog(windowInteropHelper.Handle, out pickedObjects))
                     {
-                        var selectedAccounts = sids.Select(o => o.Sid).ToArray();
+                        var selectedAccounts = pickedObjects.Select(o => o.Sid).ToArray();
 
                         // we force multiselect to false so an exception isn't needed
                         // however since this loads into a text box, we only want to load the first result anyway

@@ -45,7 +45,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator
             return ThreadPool.RegisterWaitForSingleObject(ewh, (state, timeout) =>
             {
                 App.FocusApplication();
-            }, null, -1, false);
+            }, null, Timeout.Infinite, false);
         }
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Security;
 using System.Threading;
@@ -10,7 +11,6 @@ using NationalInstruments.Skyline.ServerConfigurator.Properties;
 using NationalInstruments.Skyline.ServerConfigurator.Utility;
 using YamlDotNet.Core;
 using YamlDotNet.Serialization;
-using DiagnosticsContract = System.Diagnostics.CodeAnalysis.SuppressMessageAttribute;
 
 namespace NationalInstruments.Skyline.ServerConfigurator.Models
 {
@@ -40,8 +40,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
         /// </summary>
         public WebServerConfiguration()
         {
-            var factory = new DeserializerBuilder();
-            _deserializer = factory.IgnoreUnmatchedProperties().Build();
+            _deserializer = new DeserializerBuilder().IgnoreUnmatchedProperties().Build();
 
             // Normally, the web server configuration utilities would be in the same folder as the
             // rabbitMQ configuration utility.  However, be cautious and use what the registry provides.
@@ -270,7 +269,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Models
         }
 
         // Used when deserializing the server summary from the CLI app.
-        [DiagnosticsContract("Microsoft.Performance", "CA1812:AvoidUninstantiatedInternalClasses", Justification = "Used for deserialization")]
+        [SuppressMessage("Microsoft.Performance", "CA1812:AvoidUninstantiatedInternalClasses", Justification = "Used for deserialization")]
         private class ServerSummary
         {
             [YamlMember(Alias = "state")]

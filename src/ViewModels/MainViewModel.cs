@@ -147,8 +147,7 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
         {
             get
             {
-                return (_hasDetectedIssues || _hasResolvedIssues) && _detailComponent != _troubleshooting
-;
+                return (_hasDetectedIssues || _hasResolvedIssues) && _detailComponent != _troubleshooting;
             }
         }
 

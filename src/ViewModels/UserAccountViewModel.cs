@@ -393,8 +393,6 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                         break;
 
                     case UserAccountType.SpecificUserAccount:
-                        string sidString;
-
                         // The SID is resolved again right before saving, because an account may
                         // have been created or removed since the name was typed.
                         AssignSidFromUserAccountName();
@@ -404,13 +402,12 @@ namespace NationalInstruments.Skyline.ServerConfigurator.ViewModels
                         {
                             // A resolved SID is saved with a "*" prefix so it survives renaming
                             // the account. An unresolved name is saved as typed.
-                            sidString = "*" + _configuration.LastAssignedSid;
+                            newAccountName = "*" + _configuration.LastAssignedSid;
                         }
                         else
                         {
-                            sidString = _configuration.UserAccountName;
+                            newAccountName = _configuration.UserAccountName;
                         }
-                        newAccountName = sidString;
 
                         //account name and password
                         if (_configuration.IsUserAccountPasswordEncrypted)

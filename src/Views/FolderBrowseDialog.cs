@@ -210,8 +210,8 @@ namespace NationalInstruments.Skyline.ServerConfigurator.Views
 
         private const int ErrorCancelledAsHR = unchecked((int)0x800704C7);
         private const int E_NOTIMPL = unchecked((int)0x80004001);
-        private const int S_OK = unchecked((int)0x00000000);
-        private const int S_FALSE = unchecked((int)0x00000001);
+        private const int S_OK = 0x00000000;
+        private const int S_FALSE = 0x00000001;
 
         /// <summary>
         /// The method order must match the native vtable, so members cannot be reordered or removed

@@ -5,8 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 using NationalInstruments.Skyline.ServerConfigurator.Utility;
 
-using ObjectPickerItems = NationalInstruments.Skyline.ServerConfigurator.Utility.ObjectPickerItems;
-
 namespace NationalInstruments.Skyline.ServerConfigurator.Views
 {
     /// <summary>
